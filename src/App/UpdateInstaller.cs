@@ -18,7 +18,7 @@ internal static class UpdateInstaller
             try
             {
                 Process.GetProcessById(processId)
-                    .WaitForExit(TimeSpan.FromSeconds(30));
+                    .WaitForExit(30000);
             }
             catch (ArgumentException)
             {

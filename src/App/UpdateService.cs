@@ -61,14 +61,14 @@ internal sealed class UpdateService
             cancellationToken))
         {
             response.EnsureSuccessStatusCode();
-            await using var source = await response.Content.ReadAsStreamAsync(
+            using var source = await response.Content.ReadAsStreamAsync(
                 cancellationToken);
-            await using var target = File.Create(archivePath);
+            using var target = File.Create(archivePath);
             await source.CopyToAsync(target, cancellationToken);
         }
 
         string actualHash;
-        await using (var archive = File.OpenRead(archivePath))
+        using (var archive = File.OpenRead(archivePath))
         {
             actualHash = Convert.ToHexString(
                 await SHA256.HashDataAsync(archive, cancellationToken));

@@ -129,7 +129,7 @@ internal sealed class WindowTransparencyService : IDisposable
         var desiredAlphas = new Dictionary<nint, byte>();
         var foregroundWindow = _mode == WindowTransparencyMode.ActiveWindow
             ? NativeMethods.GetForegroundWindow()
-            : nint.Zero;
+            : 0;
 
         NativeMethods.EnumWindows((window, _) =>
         {
@@ -179,7 +179,7 @@ internal sealed class WindowTransparencyService : IDisposable
             }
 
             return true;
-        }, nint.Zero);
+        }, 0);
 
         return desiredAlphas;
     }
@@ -328,7 +328,7 @@ internal sealed class WindowTransparencyService : IDisposable
             NativeMethods.SetWindowLongPtr(
                 window,
                 NativeMethods.GWL_EXSTYLE,
-                new nint(currentStyle | NativeMethods.WS_EX_LAYERED));
+                (nint)(currentStyle | NativeMethods.WS_EX_LAYERED));
         }
 
         return NativeMethods.SetLayeredWindowAttributes(
@@ -350,7 +350,7 @@ internal sealed class WindowTransparencyService : IDisposable
         NativeMethods.SetWindowLongPtr(
             window,
             NativeMethods.GWL_EXSTYLE,
-            new nint(original.ExtendedStyle));
+            (nint)(original.ExtendedStyle));
         if ((original.ExtendedStyle & NativeMethods.WS_EX_LAYERED) != 0 &&
             original.HadAttributes)
         {
@@ -429,12 +429,12 @@ internal sealed class WindowTransparencyService : IDisposable
     public void Dispose()
     {
         ResetAll();
-        if (_showHook != nint.Zero)
+        if (_showHook != 0)
         {
             NativeMethods.UnhookWinEvent(_showHook);
         }
 
-        if (_foregroundHook != nint.Zero)
+        if (_foregroundHook != 0)
         {
             NativeMethods.UnhookWinEvent(_foregroundHook);
         }

@@ -8,6 +8,5 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }
