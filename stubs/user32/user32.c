@@ -236,14 +236,26 @@ static void notify(uint32_t event, Window w)
     }
 }
 
-/* The hooks' thread: mapped top-level windows and changes of the focused one. */
+/* The hooks' thread: mapped top-level windows and changes of the focused one, until no hook is left. */
 static void *watch(void *unused)
 {
     Window root = DefaultRootWindow(hook_dpy), last = focused(hook_dpy), now;
     XEvent event;
     fd_set fds;
+    int i;
+    pthread_detach(pthread_self());
     XSelectInput(hook_dpy, root, SubstructureNotifyMask);
     for (;;) {
+        pthread_mutex_lock(&hook_lock);
+        for (i = 0; i < MAX_HOOKS && !hooks[i].proc; i++)
+            ;
+        if (i == MAX_HOOKS) {
+            XCloseDisplay(hook_dpy);
+            hook_dpy = NULL;
+            pthread_mutex_unlock(&hook_lock);
+            return NULL;
+        }
+        pthread_mutex_unlock(&hook_lock);
         while (XPending(hook_dpy)) {
             XNextEvent(hook_dpy, &event);
             if (event.type == MapNotify && event.xmap.event == root)
@@ -256,7 +268,6 @@ static void *watch(void *unused)
         struct timeval timeout = { 0, 100000 };
         select(ConnectionNumber(hook_dpy) + 1, &fds, NULL, NULL, &timeout);
     }
-    return NULL;
 }
 
 intptr_t SetWinEventHook(uint32_t event_min, uint32_t event_max, intptr_t module, WinEventProc proc,
@@ -268,8 +279,6 @@ intptr_t SetWinEventHook(uint32_t event_min, uint32_t event_max, intptr_t module
     if (!display())
         return 0;
     pthread_mutex_lock(&hook_lock);
-    if (!hook_dpy && (hook_dpy = XOpenDisplay(NULL)))
-        pthread_create(&thread, NULL, watch, NULL);
     for (i = 0; i < MAX_HOOKS && !handle; i++) {
         if (!hooks[i].proc) {
             hooks[i].min = event_min;
@@ -278,6 +287,8 @@ intptr_t SetWinEventHook(uint32_t event_min, uint32_t event_max, intptr_t module
             handle = i + 1;
         }
     }
+    if (handle && !hook_dpy && (hook_dpy = XOpenDisplay(NULL)))
+        pthread_create(&thread, NULL, watch, NULL);
     pthread_mutex_unlock(&hook_lock);
     return handle;
 }
