@@ -88,7 +88,7 @@ internal sealed class UpdateService
 
         var updaterPath = Path.Combine(updateDirectory, "M_Transparent_Updater.exe");
         File.Copy(
-            Environment.ProcessPath!,
+            Application.ExecutablePath,
             updaterPath,
             overwrite: true);
 
@@ -100,7 +100,7 @@ internal sealed class UpdateService
                 "--apply-update",
                 archivePath,
                 Environment.ProcessId.ToString(),
-                Environment.ProcessPath!,
+                Application.ExecutablePath,
                 info.Sha256
             }
         };

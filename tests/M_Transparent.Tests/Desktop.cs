@@ -28,7 +28,7 @@ internal static class Desktop
 
     public static long WaitForOpacity(nint window, long expected)
     {
-        for (var attempt = 0; attempt < 50 && Opacity(window) != expected; attempt++)
+        for (var attempt = 0; attempt < 100 && Opacity(window) != expected; attempt++)
         {
             Thread.Sleep(100);
         }

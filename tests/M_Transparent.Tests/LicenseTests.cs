@@ -28,7 +28,28 @@ public class LicenseTests
     }
 
     [Fact]
-    public void CacheTokenWithWrongSignatureIsRefused()
+    public async Task ActivationRefusedByTheServerIsNotCached()
+    {
+        File.Delete(CachePath);
+        var port = Loopback.FreePort();
+        Environment.SetEnvironmentVariable("GER_VIN_LICENSE_API", $"http://127.0.0.1:{port}/");
+        using var server = Loopback.StartLicenseServer(port);
+        try
+        {
+            var state = await new LicenseService().ActivateAsync(" KEY-1234 ");
+
+            Assert.Equal("license_invalid", state.Reason);
+            Assert.False(state.IsFullVersion);
+            Assert.False(File.Exists(CachePath));
+        }
+        finally
+        {
+            server.Kill();
+        }
+    }
+
+    [Fact]
+    public async Task ValidationFallsBackToTheCacheOnlyWhenOffline()
     {
         var payload = Encoding.UTF8.GetBytes(
             "{\"token_type\":\"license_cache\",\"app_id\":\"M_Transparent\",\"plan\":\"pro\"," +
@@ -36,10 +57,25 @@ public class LicenseTests
         var token = Base64Url(payload) + "." + Base64Url(new byte[64]);
         Directory.CreateDirectory(Path.GetDirectoryName(CachePath)!);
         File.WriteAllText(CachePath, $"{{\"license_key\":\"KEY\",\"cache_token\":\"{token}\"}}");
+        var port = Loopback.FreePort();
+        Environment.SetEnvironmentVariable("GER_VIN_LICENSE_API", $"http://127.0.0.1:{port}");
 
-        var state = new LicenseService().ReadCachedLicense();
+        var offline = await new LicenseService().ValidateAsync();
 
-        Assert.Equal("cache_verify_failed", state.Reason);
-        Assert.False(state.IsFullVersion);
+        Assert.Equal("cache_verify_failed", offline.Reason);
+        Assert.True(File.Exists(CachePath));
+
+        using var server = Loopback.StartLicenseServer(port);
+        try
+        {
+            var refused = await new LicenseService().ValidateAsync();
+
+            Assert.Equal("license_invalid", refused.Reason);
+            Assert.False(File.Exists(CachePath));
+        }
+        finally
+        {
+            server.Kill();
+        }
     }
 }

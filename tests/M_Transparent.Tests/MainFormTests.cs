@@ -13,7 +13,7 @@ public class MainFormTests
         parent.Controls.OfType<T>().FirstOrDefault(control => control.Text == text) ??
         parent.Controls.Cast<Control>().Select(child => Find<T>(child, text)).FirstOrDefault(found => found is not null);
 
-    private static MainForm Open(string settingsJson)
+    private static void WriteSettings(string settingsJson)
     {
         var settingsPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -21,12 +21,18 @@ public class MainFormTests
             "settings.json");
         Directory.CreateDirectory(Path.GetDirectoryName(settingsPath)!);
         File.WriteAllText(settingsPath, settingsJson);
+    }
+
+    private static MainForm Open(string settingsJson)
+    {
+        WriteSettings(settingsJson);
         return new MainForm(trayStart: true, allowExitMenu: true, new EventWaitHandle(false, EventResetMode.AutoReset));
     }
 
     [Fact]
     public void SmokeTestStartsHiddenAndMakesWindowsTransparent()
     {
+        WriteSettings("{\"AutomaticUpdateChecks\": false}");
         using var window = new Terminal("Smoke");
         var executable = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "M_Transparent.exe");
         using var program = Process.Start("mono", executable + " --smoke-test")!;

@@ -178,12 +178,17 @@ internal sealed class MainForm : Form
 
     protected override void SetVisibleCore(bool value) => base.SetVisibleCore(value && _allowVisible);
 
-    protected override void OnFormClosed(FormClosedEventArgs e)
+    // Closing the window and Application.Exit both dispose the form; Mono raises no FormClosed on Exit.
+    protected override void Dispose(bool disposing)
     {
-        _activationWait.Unregister(null);
-        _transparency.Dispose();
-        _trayIcon.Dispose();
-        base.OnFormClosed(e);
+        if (disposing && !IsDisposed)
+        {
+            _activationWait.Unregister(null);
+            _transparency.Dispose();
+            _trayIcon.Dispose();
+        }
+
+        base.Dispose(disposing);
     }
 
     private void ShowMainWindow()
