@@ -113,6 +113,7 @@ internal sealed class MainForm : Form
             check.CheckedChanged += (_, _) => OnSettingChanged();
         }
 
+        _startWithWindows.CheckedChanged += (_, _) => UpdateRunEntry();
         _programsGrid.CellValueChanged += (_, _) => OnSettingChanged();
         _programsGrid.UserDeletedRow += (_, _) => OnSettingChanged();
         activateButton.Click += async (_, _) => ShowLicense(await _license.ActivateAsync(_licenseKey.Text));
@@ -212,21 +213,21 @@ internal sealed class MainForm : Form
         _settings.AutomaticUpdateChecks = _automaticUpdates.Checked;
         _settings.DarkMode = _darkMode.Checked;
         _settings.Save();
-
-        using (var runKey = Registry.CurrentUser.CreateSubKey(RunKeyPath))
-        {
-            if (_settings.StartWithWindows)
-            {
-                runKey.SetValue(AppMetadata.AppName, $"\"{Application.ExecutablePath}\" --tray");
-            }
-            else
-            {
-                runKey.DeleteValue(AppMetadata.AppName, throwOnMissingValue: false);
-            }
-        }
-
         ApplyTheme();
         ConfigureTransparency();
+    }
+
+    private void UpdateRunEntry()
+    {
+        using var runKey = Registry.CurrentUser.CreateSubKey(RunKeyPath);
+        if (_settings.StartWithWindows)
+        {
+            runKey.SetValue(AppMetadata.AppName, $"\"{Application.ExecutablePath}\" --tray");
+        }
+        else
+        {
+            runKey.DeleteValue(AppMetadata.AppName, throwOnMissingValue: false);
+        }
     }
 
     private void ConfigureTransparency()
