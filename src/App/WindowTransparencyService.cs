@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text;
 
 namespace M_Transparent;
 
@@ -244,7 +245,7 @@ internal sealed class WindowTransparencyService : IDisposable
 
     private static string GetWindowClass(nint window)
     {
-        var buffer = new System.Text.StringBuilder(128);
+        var buffer = new StringBuilder(128);
         NativeMethods.GetClassName(window, buffer, buffer.Capacity);
         return buffer.ToString();
     }
@@ -267,7 +268,7 @@ internal sealed class WindowTransparencyService : IDisposable
             return false;
         }
 
-        var titleBuffer = new System.Text.StringBuilder(2);
+        var titleBuffer = new StringBuilder(2);
         if (NativeMethods.GetWindowText(window, titleBuffer, titleBuffer.Capacity) == 0)
         {
             return false;
@@ -301,8 +302,7 @@ internal sealed class WindowTransparencyService : IDisposable
 
     private bool ApplyWindow(nint window, byte alpha)
     {
-        var currentStyleValue = NativeMethods.GetWindowLongPtr(window, NativeMethods.GWL_EXSTYLE);
-        var currentStyle = currentStyleValue.ToInt64();
+        var currentStyle = NativeMethods.GetWindowLongPtr(window, NativeMethods.GWL_EXSTYLE).ToInt64();
         if (!_originalStates.ContainsKey(window))
         {
             var hadAttributes = NativeMethods.GetLayeredWindowAttributes(
@@ -350,7 +350,7 @@ internal sealed class WindowTransparencyService : IDisposable
         NativeMethods.SetWindowLongPtr(
             window,
             NativeMethods.GWL_EXSTYLE,
-            (nint)(original.ExtendedStyle));
+            (nint)original.ExtendedStyle);
         if ((original.ExtendedStyle & NativeMethods.WS_EX_LAYERED) != 0 &&
             original.HadAttributes)
         {
