@@ -50,7 +50,8 @@ internal sealed class MainForm : Form
         });
         _programsGrid.DataSource = new BindingList<SelectedProgramSetting>(_settings.SelectedPrograms);
 
-        var mode = (WindowTransparencyMode)(_settings.WindowMode ?? (_settings.AllWindows ? 0 : 1));
+        var mode = _settings.WindowMode is { } storedMode ? (WindowTransparencyMode)storedMode
+            : _settings.AllWindows ? WindowTransparencyMode.AllWindows : WindowTransparencyMode.ActiveWindow;
         _allWindowsRadio.Checked = mode == WindowTransparencyMode.AllWindows;
         _activeWindowRadio.Checked = mode == WindowTransparencyMode.ActiveWindow;
         _selectedProgramsRadio.Checked = mode == WindowTransparencyMode.SelectedPrograms;
